@@ -13,5 +13,10 @@ public enum LicenseState
     GracePeriod,
     Expired,
     Revoked,
-    InvalidHardware
+    InvalidHardware,
+    Unknown,
+    Inactive,
+    Invalid,
+    UserCancelled,
+    ActiveArchived
 }

@@ -52,12 +52,12 @@ namespace PrinterAgent.Infrastructure.Services
                     // they are rescheduled like failures.
                     if (item.Type == "Telemetry")
                     {
-                        var response = await _apiClient.PostAsync<object>("telemetry", item.Payload);
+                        var response = await _apiClient.PostAsync<object>("telemetry", JsonSerializer.Deserialize<JsonElement>(item.Payload));
                         success = response.Success;
                     }
                     else if (item.Type == "Inventory")
                     {
-                        var response = await _apiClient.PostAsync<object>("inventory", item.Payload);
+                        var response = await _apiClient.PostAsync<object>("inventory", JsonSerializer.Deserialize<JsonElement>(item.Payload));
                         success = response.Success;
                     }
 
