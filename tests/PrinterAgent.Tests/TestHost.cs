@@ -36,12 +36,22 @@ public sealed class TestHost : IDisposable
         services.AddLogging();
         services.AddSingleton<IHardwareIdService, HardwareIdService>();
         services.AddHttpClient<IApiClient, ApiClient>().ConfigurePrimaryHttpMessageHandler(() => Server);
+        services.AddSingleton<ILicenseService, LicenseService>();
         services.AddSingleton<IQueueRepository, SqliteQueueRepository>();
         services.AddSingleton<IQueueService, QueueService>();
         Services = services.BuildServiceProvider();
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>
+    /// Waits up to ten seconds for work that runs on another task.
+    /// </summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
+        Assert.True(condition());
+    }
 
     public string DataDirectory => Get<IConfigService>().GetDataDirectory();
 
