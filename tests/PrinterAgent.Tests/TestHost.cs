@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
+using PrinterAgent.App.ViewModels;
 using PrinterAgent.Core.Repositories;
 using PrinterAgent.Core.Services;
 using PrinterAgent.Infrastructure.Configuration;
@@ -35,10 +36,16 @@ public sealed class TestHost : IDisposable
         services.AddSingleton<IConfigService>(new ConfigService());
         services.AddLogging();
         services.AddSingleton<IHardwareIdService, HardwareIdService>();
-        services.AddHttpClient<IApiClient, ApiClient>().ConfigurePrimaryHttpMessageHandler(() => Server);
+        services.ConfigureHttpClientDefaults(builder => builder.ConfigurePrimaryHttpMessageHandler(() => Server));
+        services.AddHttpClient<IApiClient, ApiClient>();
         services.AddSingleton<ILicenseService, LicenseService>();
         services.AddSingleton<IQueueRepository, SqliteQueueRepository>();
         services.AddSingleton<IQueueService, QueueService>();
+        services.AddSingleton<IDiagnosticService, DiagnosticService>();
+        services.AddSingleton<IDriverService, DriverService>();
+        services.AddTransient<DashboardViewModel>();
+        services.AddTransient<PrintersViewModel>();
+        services.AddTransient<DriversViewModel>();
         Services = services.BuildServiceProvider();
     }
 
@@ -53,11 +60,22 @@ public sealed class TestHost : IDisposable
         Assert.True(condition());
     }
 
+    /// <summary>
+    /// Points the WMI stand-in at a data file of this test's own.
+    /// </summary>
+    public void UseWmi(string json)
+    {
+        var path = Path.Combine(Root, "wmi.json");
+        File.WriteAllText(path, json);
+        Environment.SetEnvironmentVariable("WMI_DATA_FILE", path);
+    }
+
     public string DataDirectory => Get<IConfigService>().GetDataDirectory();
 
     public void Dispose()
     {
         Services.Dispose();
+        Environment.SetEnvironmentVariable("WMI_DATA_FILE", null);
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         Directory.Delete(Root, true);
     }
