@@ -43,6 +43,7 @@ public sealed class TestHost : IDisposable
         services.AddSingleton<IQueueService, QueueService>();
         services.AddSingleton<IDiagnosticService, DiagnosticService>();
         services.AddSingleton<IDriverService, DriverService>();
+        services.AddSingleton<IBackgroundWorker, BackgroundWorker>();
         services.AddTransient<DashboardViewModel>();
         services.AddTransient<PrintersViewModel>();
         services.AddTransient<DriversViewModel>();
@@ -74,6 +75,7 @@ public sealed class TestHost : IDisposable
 
     public void Dispose()
     {
+        Get<IBackgroundWorker>().Stop();
         Services.Dispose();
         Environment.SetEnvironmentVariable("WMI_DATA_FILE", null);
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
