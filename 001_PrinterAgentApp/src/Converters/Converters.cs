@@ -20,8 +20,8 @@ public class LicenseStateToColorConverter : IValueConverter
             {
                 LicenseState.Active => new SolidColorBrush(Microsoft.UI.Colors.Green),
                 LicenseState.Inactive => new SolidColorBrush(Microsoft.UI.Colors.Blue),
-                LicenseState.Grace => new SolidColorBrush(Microsoft.UI.Colors.Orange),
-                LicenseState.NotFound or LicenseState.Invalid or LicenseState.Expired or LicenseState.UserCancelled => new SolidColorBrush(Microsoft.UI.Colors.Red),
+                LicenseState.GracePeriod => new SolidColorBrush(Microsoft.UI.Colors.Orange),
+                LicenseState.Unlicensed or LicenseState.Invalid or LicenseState.Expired or LicenseState.UserCancelled => new SolidColorBrush(Microsoft.UI.Colors.Red),
                 _ => new SolidColorBrush(Microsoft.UI.Colors.Gray)
             };
         }
@@ -86,13 +86,29 @@ public class LicenseStateToActivationVisibilityConverter : IValueConverter
             return state switch
             {
                 LicenseState.Unknown => Visibility.Visible,
-                LicenseState.NotFound => Visibility.Visible,
+                LicenseState.Unlicensed => Visibility.Visible,
                 LicenseState.Invalid => Visibility.Visible,
                 LicenseState.Expired => Visibility.Visible,
                 _ => Visibility.Collapsed
             };
         }
         return Visibility.Visible;
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language)
+    {
+        throw new NotSupportedException();
+    }
+}
+
+/// <summary>
+/// True gives Collapsed and false Visible, for content shown while a flag is off.
+/// </summary>
+public class InverseBooleanToVisibilityConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+    {
+        return value is true ? Visibility.Collapsed : Visibility.Visible;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, string language)

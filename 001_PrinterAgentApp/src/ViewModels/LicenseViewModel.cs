@@ -21,6 +21,7 @@ public partial class LicenseViewModel : ObservableObject
     private readonly ILicenseService _licenseService;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Features))]
     private LicenseInfo? _licenseInfo;
 
     /// <summary>
@@ -120,9 +121,9 @@ public partial class LicenseViewModel : ObservableObject
         try
         {
             var result = await _licenseService.ActivateAsync(LicenseKeyInput);
-            // Any state other than Valid counts as failure; the key stays in the box so it can be
+            // Any state other than Active counts as failure; the key stays in the box so it can be
             // corrected.
-            if (result.State != LicenseState.Valid)
+            if (result.State != LicenseState.Active)
             {
                 ActivationError = result.ErrorMessage ?? "Invalid license key.";
             }
@@ -148,6 +149,6 @@ public partial class LicenseViewModel : ObservableObject
     private async Task CheckNowAsync()
     {
         // Errors from the forced check are not caught here.
-        await _licenseService.VerifyAsync(force: true);
+        await _licenseService.VerifyAsync(forceOnline: true);
     }
 }

@@ -91,7 +91,7 @@ public partial class SettingsViewModel : ObservableObject
 	/// <summary>
 	/// Grace counts as activated, so a licence in grace still shows details and hides activation.
 	/// </summary>
-	public bool IsActivated => LicenseInfo?.State is LicenseState.Active or LicenseState.Grace;
+	public bool IsActivated => LicenseInfo?.State is LicenseState.Active or LicenseState.GracePeriod;
 	public bool CanActivate => !IsActivated;
 	public bool ShowLicenseDetails => IsActivated;
 	
@@ -166,7 +166,7 @@ public partial class SettingsViewModel : ObservableObject
 		try
 		{
 			var result = await _licenseService.ActivateAsync(licenseKey.Trim());
-			if (result.State is LicenseState.Active or LicenseState.Grace)
+			if (result.State is LicenseState.Active or LicenseState.GracePeriod)
 			{
 				await RefreshLicenseStateAsync();
 				return true;
