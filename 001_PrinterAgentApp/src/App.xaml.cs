@@ -2,6 +2,7 @@ using System.IO;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
+using Microsoft.Win32;
 using PrinterAgent.Core.Services;
 using PrinterAgent.Infrastructure.Configuration;
 using PrinterAgent.Infrastructure.Http;
@@ -52,6 +53,7 @@ public partial class App : Application
         // Registered after Log.Logger is assigned, so every ILogger<T> from the container writes
         // to this file sink.
         services.AddLogging(builder => builder.AddSerilog(Log.Logger));
+        ApplyAutoStart(configService.Load().AutoStartEnabled);
         
         // Captured here because OnLaunched runs on the UI thread. GetForCurrentThread returns null
         // on threads without a dispatcher queue.
@@ -106,5 +108,29 @@ public partial class App : Application
         m_window = new MainWindow();
         MainWindowInstance = m_window;
         m_window.Activate();
+    }
+
+    /// <summary>
+    /// Sets whether Windows starts the app at sign-in, through the current user's Run key; used
+    /// at launch with the stored setting and whenever the setting changes.
+    /// </summary>
+    public static void ApplyAutoStart(bool enabled)
+    {
+        try
+        {
+            using var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            if (enabled)
+            {
+                key.SetValue("PrinterAgent", $"\"{Environment.ProcessPath}\"");
+            }
+            else
+            {
+                key.DeleteValue("PrinterAgent", throwOnMissingValue: false);
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "Could not update the run-at-sign-in setting");
+        }
     }
 }

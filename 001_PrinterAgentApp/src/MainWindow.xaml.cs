@@ -1,8 +1,13 @@
 using System.Net.Http;
+using CommunityToolkit.Mvvm.Input;
+using H.NotifyIcon;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI;
 using Microsoft.UI.Dispatching;
+using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 using PrinterAgent.App.Views.Pages;
 using PrinterAgent.Core.Services;
 using CoreAppConfig = PrinterAgent.Core.Models.AppConfig;
@@ -16,6 +21,11 @@ public sealed partial class MainWindow : Window
     /// A private client used only for the icon download, separate from the ApiClient registration.
     /// </summary>
     private readonly HttpClient _httpClient = new();
+    /// <summary>
+    /// Created the first time the window is closed to the tray.
+    /// </summary>
+    private TaskbarIcon? _trayIcon;
+    private bool _isExiting;
 
     public MainWindow()
     {
@@ -32,6 +42,72 @@ public sealed partial class MainWindow : Window
         // Fire-and-forget. UI changes are marshalled through DispatcherQueue, so the work may
         // resume off the UI thread.
         _ = LoadHeaderIconAsync();
+
+        AppWindow.Closing += AppWindow_Closing;
+    }
+
+    /// <summary>
+    /// While MinimizeToTray is set, closing hides the window to the tray instead of ending the app.
+    /// </summary>
+    private void AppWindow_Closing(AppWindow sender, AppWindowClosingEventArgs args)
+    {
+        if (_isExiting || _configService?.Load().MinimizeToTray != true)
+        {
+            _trayIcon?.Dispose();
+            return;
+        }
+
+        args.Cancel = true;
+        EnsureTrayIcon();
+        sender.Hide();
+    }
+
+    private void EnsureTrayIcon()
+    {
+        if (_trayIcon != null)
+        {
+            return;
+        }
+
+        var openItem = new MenuFlyoutItem { Text = "Open" };
+        openItem.Click += (_, _) => ShowFromTray();
+        var exitItem = new MenuFlyoutItem { Text = "Exit" };
+        exitItem.Click += (_, _) => ExitFromTray();
+        var menu = new MenuFlyout();
+        menu.Items.Add(openItem);
+        menu.Items.Add(exitItem);
+
+        // The icon is generated from text, so no image file is needed.
+        _trayIcon = new TaskbarIcon
+        {
+            ToolTipText = "Printer Agent",
+            IconSource = new GeneratedIconSource
+            {
+                Text = "PA",
+                Foreground = new SolidColorBrush(Colors.White),
+                Background = new SolidColorBrush(Colors.SteelBlue)
+            },
+            ContextFlyout = menu,
+            LeftClickCommand = new RelayCommand(ShowFromTray)
+        };
+        // An icon made in code rather than placed in XAML must be created explicitly.
+        _trayIcon.ForceCreate(false);
+    }
+
+    private void ShowFromTray()
+    {
+        DispatcherQueue.TryEnqueue(() =>
+        {
+            AppWindow.Show();
+            Activate();
+        });
+    }
+
+    private void ExitFromTray()
+    {
+        _isExiting = true;
+        _trayIcon?.Dispose();
+        Application.Current.Exit();
     }
 
     /// <summary>

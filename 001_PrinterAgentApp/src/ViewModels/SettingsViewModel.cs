@@ -137,6 +137,7 @@ public partial class SettingsViewModel : ObservableObject
 		_isInitializing = false;
 		SaveConfig();
 		ApplyTheme(SelectedTheme);
+		App.ApplyAutoStart(RunAutomatically);
 	}
 
 	[RelayCommand]
@@ -268,6 +269,7 @@ public partial class SettingsViewModel : ObservableObject
 	{
 		if (_isInitializing) return;
 		SaveConfig();
+		App.ApplyAutoStart(value);
 	}
 	
 	partial void OnSkipPermissionReminderChanged(bool value)

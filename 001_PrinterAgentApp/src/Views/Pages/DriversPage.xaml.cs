@@ -1,6 +1,10 @@
+using System.Diagnostics;
+using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using PrinterAgent.App.ViewModels;
+using PrinterAgent.Core.Models;
+using PrinterAgent.Core.Services;
 
 namespace PrinterAgent.App.Views.Pages
 {
@@ -28,6 +32,30 @@ namespace PrinterAgent.App.Views.Pages
             catch
             {
                 // App.Services not configured; page is left without a view model
+            }
+        }
+
+        /// <summary>
+        /// Downloads the newer package that the update check found and starts it with the shell.
+        /// The driver comes from the item template's DataContext.
+        /// </summary>
+        private async void UpdateDriver_Click(object sender, RoutedEventArgs e)
+        {
+            if (ViewModel == null || sender is not Button { DataContext: DriverInfo driver } || string.IsNullOrEmpty(driver.DownloadUrl))
+            {
+                return;
+            }
+
+            ViewModel.StatusMessage = $"Downloading update for {driver.Name}...";
+            try
+            {
+                var path = await App.Services.GetRequiredService<IDriverService>().DownloadDriverAsync(driver.DownloadUrl);
+                Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
+                ViewModel.StatusMessage = $"Started the update for {driver.Name}.";
+            }
+            catch
+            {
+                ViewModel.StatusMessage = "Error downloading update.";
             }
         }
     }
