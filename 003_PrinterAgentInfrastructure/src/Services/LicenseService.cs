@@ -139,8 +139,15 @@ namespace PrinterAgent.Infrastructure.Services
                     // After the expiry the licence keeps working for GraceDays; a part day left
                     // counts as a whole one.
                     var graceEnd = config.CachedLicenseExpiry.Value.AddDays(GraceDays);
-                    info.State = graceEnd > now ? LicenseState.GracePeriod : LicenseState.Expired;
-                    info.GraceDaysRemaining = graceEnd > now ? (int)Math.Ceiling((graceEnd - now).TotalDays) : 0;
+                    if (graceEnd > now)
+                    {
+                        info.State = LicenseState.GracePeriod;
+                        info.GraceDaysRemaining = (int)Math.Ceiling((graceEnd - now).TotalDays);
+                    }
+                    else
+                    {
+                        info.State = LicenseState.Expired;
+                    }
                 }
                 else
                 {
