@@ -107,6 +107,7 @@ public partial class App : Application
         // App.Services.
         m_window = new MainWindow();
         MainWindowInstance = m_window;
+        PrinterAgent.App.ViewModels.SettingsViewModel.ApplyTheme(configService.Load().Theme);
         m_window.Activate();
     }
 

@@ -69,10 +69,9 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        var openItem = new MenuFlyoutItem { Text = "Open" };
-        openItem.Click += (_, _) => ShowFromTray();
-        var exitItem = new MenuFlyoutItem { Text = "Exit" };
-        exitItem.Click += (_, _) => ExitFromTray();
+        // The default PopupMenu mode runs each item's Command and never raises Click.
+        var openItem = new MenuFlyoutItem { Text = "Open", Command = new RelayCommand(ShowFromTray) };
+        var exitItem = new MenuFlyoutItem { Text = "Exit", Command = new RelayCommand(ExitFromTray) };
         var menu = new MenuFlyout();
         menu.Items.Add(openItem);
         menu.Items.Add(exitItem);

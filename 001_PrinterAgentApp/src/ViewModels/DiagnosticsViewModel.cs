@@ -17,6 +17,7 @@ public class DiagnosticLogEntry
 public partial class DiagnosticsViewModel : ObservableObject
 {
     private readonly IDiagnosticService _diagnosticService;
+    private readonly IApiClient _apiClient;
     private readonly ILogger<DiagnosticsViewModel> _logger;
 
     [ObservableProperty]
@@ -32,9 +33,11 @@ public partial class DiagnosticsViewModel : ObservableObject
 
     public DiagnosticsViewModel(
         IDiagnosticService diagnosticService,
+        IApiClient apiClient,
         ILogger<DiagnosticsViewModel> logger)
     {
         _diagnosticService = diagnosticService;
+        _apiClient = apiClient;
         _logger = logger;
         RunFullDiagnosticCommand = new AsyncRelayCommand(RunFullDiagnosticAsync);
     }
@@ -62,8 +65,10 @@ public partial class DiagnosticsViewModel : ObservableObject
             Progress = 40;
 
             CurrentTask = "Testing connectivity to backend...";
-            await Task.Delay(1000); // Mocking network check
-            AddLog("Cloud connectivity: OK", "Success");
+            // Any answer from the API's base address counts as online; a failed request as offline.
+            await _apiClient.GetAsync<object>(string.Empty);
+            var online = _apiClient.IsOnline;
+            AddLog(online ? "Cloud connectivity: OK" : "Cloud connectivity: the server could not be reached.", online ? "Success" : "Error");
             Progress = 70;
 
             CurrentTask = "Queueing inventory data...";
@@ -71,7 +76,7 @@ public partial class DiagnosticsViewModel : ObservableObject
             AddLog("Inventory payload queued for synchronization.", "Info");
             Progress = 90;
 
-            AddLog("Diagnostic complete. All systems nominal.", "Success");
+            AddLog(online ? "Diagnostic complete. All systems nominal." : "Diagnostic complete. The inventory stays queued until the server can be reached.", online ? "Success" : "Info");
             Progress = 100;
             CurrentTask = "Complete";
         }

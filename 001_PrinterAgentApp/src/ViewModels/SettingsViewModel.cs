@@ -203,10 +203,12 @@ public partial class SettingsViewModel : ObservableObject
 	}
 
 	/// <summary>
-	/// Writes every persisted setting at once, so any single change saves the whole current state.
+	/// Starts from the stored config, so licence fields saved since the page opened are kept, and
+	/// changes only the settings this page owns.
 	/// </summary>
 	private void SaveConfig()
 	{
+		_config = _configService.Load();
 		_config.Theme = SelectedTheme;
 		_config.AutoStartEnabled = RunAutomatically;
 		_config.MinimizeToTray = SkipPermissionReminder;
@@ -215,7 +217,7 @@ public partial class SettingsViewModel : ObservableObject
 		_configService.Save(_config);
 	}
 
-	private static void ApplyTheme(string selectedTheme)
+	internal static void ApplyTheme(string selectedTheme)
 	{
 		// Does nothing before the main window has content; LoadConfigState in the constructor may
 		// run that early.
