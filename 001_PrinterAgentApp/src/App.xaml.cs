@@ -53,7 +53,8 @@ public partial class App : Application
         // Registered after Log.Logger is assigned, so every ILogger<T> from the container writes
         // to this file sink.
         services.AddLogging(builder => builder.AddSerilog(Log.Logger));
-        ApplyAutoStart(configService.Load().AutoStartEnabled);
+        var storedConfig = configService.Load();
+        ApplyAutoStart(storedConfig.AutoStartEnabled);
         
         // Captured here because OnLaunched runs on the UI thread. GetForCurrentThread returns null
         // on threads without a dispatcher queue.
@@ -107,7 +108,7 @@ public partial class App : Application
         // App.Services.
         m_window = new MainWindow();
         MainWindowInstance = m_window;
-        PrinterAgent.App.ViewModels.SettingsViewModel.ApplyTheme(configService.Load().Theme);
+        PrinterAgent.App.ViewModels.SettingsViewModel.ApplyTheme(storedConfig.Theme);
         m_window.Activate();
     }
 
