@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using PrinterAgent.Core.Models;
 using PrinterAgent.Core.Repositories;
 using PrinterAgent.Core.Services;
 
@@ -45,5 +46,28 @@ public class QueueServiceTests
         Assert.Equal(1, reader.GetInt32(0));
         var nextRetry = DateTime.Parse(reader.GetString(1)).ToUniversalTime();
         Assert.InRange(nextRetry, DateTime.UtcNow.AddMinutes(1.9), DateTime.UtcNow.AddMinutes(2));
+    }
+
+    [Fact]
+    public async Task DueItemWrittenBackStaysDueInAZoneAheadOfUtc()
+    {
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            using var host = new TestHost();
+            var repository = host.Get<IQueueRepository>();
+            await repository.EnqueueAsync(new QueueItem { Type = "Telemetry", Payload = "{}", CreatedAt = DateTime.UtcNow, NextRetryAt = DateTime.UtcNow.AddMinutes(-1) });
+
+            await repository.UpdateAsync(Assert.Single(await repository.GetPendingAsync()));
+
+            Assert.Single(await repository.GetPendingAsync());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 }

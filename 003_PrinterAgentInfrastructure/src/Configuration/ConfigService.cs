@@ -92,9 +92,10 @@ namespace PrinterAgent.Infrastructure.Configuration
                 
                 return loaded;
             }
-            catch (Exception)
+            catch (JsonException)
             {
-                // Corrupted config: back it up, then return defaults and overwrite.
+                // Corrupted config: back it up, then return defaults and overwrite. Read and write
+                // failures are not corruption, so they reach the caller and the file stays.
                 var backupPath = _configFilePath + ".corrupt";
                 if (File.Exists(_configFilePath))
                 {
@@ -149,12 +150,8 @@ namespace PrinterAgent.Infrastructure.Configuration
             // config.json stays untouched until the temp file is fully written.
             File.WriteAllText(tempPath, json);
             
-            if (File.Exists(_configFilePath))
-            {
-                File.Delete(_configFilePath);
-            }
-            
-            File.Move(tempPath, _configFilePath);
+            // Replaces config.json in one step, so there is no moment without it.
+            File.Move(tempPath, _configFilePath, true);
         }
 
         public string GetDataDirectory() => _dataDirectory;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Globalization;
 using System.IO;
 using Microsoft.Data.Sqlite;
 using System.Threading.Tasks;
@@ -93,9 +94,9 @@ namespace PrinterAgent.Infrastructure.Persistence
                     Id = reader.GetInt64(0),
                     Type = reader.GetString(1),
                     Payload = reader.GetString(2),
-                    CreatedAt = DateTime.Parse(reader.GetString(3)),
+                    CreatedAt = DateTime.Parse(reader.GetString(3), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
                     RetryCount = reader.GetInt32(4),
-                    NextRetryAt = reader.IsDBNull(5) ? null : DateTime.Parse(reader.GetString(5)),
+                    NextRetryAt = reader.IsDBNull(5) ? null : DateTime.Parse(reader.GetString(5), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
                     Error = reader.IsDBNull(6) ? null : reader.GetString(6)
                 });
             }
