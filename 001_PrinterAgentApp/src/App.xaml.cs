@@ -87,9 +87,16 @@ public partial class App : Application
         _ = Task.Run(async () =>
         {
             // The schema must exist before the worker starts, so both steps run in sequence inside
-            // one task.
-            await Services.GetRequiredService<IQueueService>().ScaffoldAsync();
-            Services.GetRequiredService<IBackgroundWorker>().Start();
+            // one task; a failure is logged, since nothing else observes this task.
+            try
+            {
+                await Services.GetRequiredService<IQueueService>().ScaffoldAsync();
+                Services.GetRequiredService<IBackgroundWorker>().Start();
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Queue set-up failed; the background worker was not started");
+            }
         });
 
         // Global exception handler

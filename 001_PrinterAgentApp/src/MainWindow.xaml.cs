@@ -182,10 +182,14 @@ public sealed partial class MainWindow : Window
             var localIconPath = Path.Combine(brandingDir, $"app-icon{extension.ToLowerInvariant()}");
 
             await using var remoteStream = await _httpClient.GetStreamAsync(remoteUri);
-            // File.Create truncates an existing file, so a failed copy can leave the target
-            // partial.
-            await using var localStream = File.Create(localIconPath);
-            await remoteStream.CopyToAsync(localStream);
+            // The copy goes to a temporary file that replaces the icon only once complete, so a
+            // failed copy leaves the cached icon whole.
+            var tempIconPath = localIconPath + ".tmp";
+            await using (var localStream = File.Create(tempIconPath))
+            {
+                await remoteStream.CopyToAsync(localStream);
+            }
+            File.Move(tempIconPath, localIconPath, true);
 
             // The config is updated and saved only after the copy completed.
             config.CachedIconPath = localIconPath;

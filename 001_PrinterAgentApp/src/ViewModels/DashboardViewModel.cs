@@ -57,18 +57,19 @@ public partial class DashboardViewModel : ObservableObject
             var drivers = await _driverService.GetInstalledDriversAsync();
             DriverCount = drivers.Count;
 
-            // Reset before counting so a repeated refresh shows the new total rather than adding
-            // to the previous one.
-            UpdateCount = 0;
+            // Counted locally and set once, so a repeated or overlapping refresh shows its own
+            // total rather than adding to another one.
+            var updateCount = 0;
             // Drivers are checked one at a time, so refresh time grows with the number of
             // installed drivers.
             foreach (var driver in drivers)
             {
                 if (await _driverService.CheckForUpdatesAsync(driver))
                 {
-                    UpdateCount++;
+                    updateCount++;
                 }
             }
+            UpdateCount = updateCount;
 
             var license = await _licenseService.GetCurrentStateAsync();
             LicenseStatus = license.State.ToString();

@@ -82,7 +82,8 @@ public sealed partial class SupportPage : Page
 
     private async void VisitForum_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        var url = BuildSiteUrl(_appConfig.SupportPath);
+        // The forum path is fixed, like the pricing page's.
+        var url = BuildSiteUrl("/forum");
         await OpenUrlAsync(url);
     }
 
