@@ -68,12 +68,8 @@ public partial class SettingsViewModel : ObservableObject
 	[ObservableProperty]
 	private bool _runAutomatically = true;
 
-	/// <summary>
-	/// Bound to the minimize-to-tray choice: it is loaded from and saved to MinimizeToTray, not a
-	/// permission setting.
-	/// </summary>
 	[ObservableProperty]
-	private bool _skipPermissionReminder = true; // Set to Minimize to tray
+	private bool _minimizeToTray = true;
 	
 	[ObservableProperty]
 	private string _selectedTelemetry = "Allow";
@@ -132,7 +128,7 @@ public partial class SettingsViewModel : ObservableObject
 		SelectedTheme = "System";
 		SelectedLanguage = "English";
 		RunAutomatically = true;
-		SkipPermissionReminder = true;
+		MinimizeToTray = true;
 		SelectedTelemetry = "Allow";
 		_isInitializing = false;
 		SaveConfig();
@@ -194,7 +190,7 @@ public partial class SettingsViewModel : ObservableObject
 		SelectedTheme = string.IsNullOrWhiteSpace(_config.Theme) ? "System" : _config.Theme!;
 		SelectedLanguage = "English";
 		RunAutomatically = _config.AutoStartEnabled;
-		SkipPermissionReminder = _config.MinimizeToTray;
+		MinimizeToTray = _config.MinimizeToTray;
 		// Anything other than "Allow" is saved as opted out; see SaveConfig.
 		SelectedTelemetry = _config.TelemetryOptIn ? "Allow" : "Don't Allow";
 		LastUpdateCheck = _config.LastUpdateCheck;
@@ -211,7 +207,7 @@ public partial class SettingsViewModel : ObservableObject
 		_config = _configService.Load();
 		_config.Theme = SelectedTheme;
 		_config.AutoStartEnabled = RunAutomatically;
-		_config.MinimizeToTray = SkipPermissionReminder;
+		_config.MinimizeToTray = MinimizeToTray;
 		_config.TelemetryOptIn = string.Equals(SelectedTelemetry, "Allow", StringComparison.OrdinalIgnoreCase);
 		_config.LastUpdateCheck = LastUpdateCheck;
 		_configService.Save(_config);
@@ -274,7 +270,7 @@ public partial class SettingsViewModel : ObservableObject
 		App.ApplyAutoStart(value);
 	}
 	
-	partial void OnSkipPermissionReminderChanged(bool value)
+	partial void OnMinimizeToTrayChanged(bool value)
 	{
 		if (_isInitializing) return;
 		SaveConfig();
