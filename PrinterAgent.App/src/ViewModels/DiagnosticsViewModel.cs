@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Dispatching;
 using PrinterAgent.Core.Services;
@@ -96,12 +97,11 @@ public partial class DiagnosticsViewModel : ObservableObject
     {
         // Resolves the UI thread's DispatcherQueue from App.Services on every call, so one must be
         // registered there or this throws.
-        var app = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions
-                    .GetRequiredService<DispatcherQueue>(App.Services);
-        
+        var dispatcherQueue = App.Services.GetRequiredService<DispatcherQueue>();
+
         // Inserting at index 0 keeps the newest entry at the top; TryEnqueue's result is ignored,
         // so an entry that cannot be queued is dropped silently.
-        app.TryEnqueue(() => Logs.Insert(0, new DiagnosticLogEntry
+        dispatcherQueue.TryEnqueue(() => Logs.Insert(0, new DiagnosticLogEntry
         {
             Message = message,
             Type = type
