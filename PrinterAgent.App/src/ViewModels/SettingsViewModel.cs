@@ -29,7 +29,7 @@ public partial class SettingsViewModel : ObservableObject
 	{
 		_configService = configService;
 		_licenseService = licenseService;
-		_dispatcherQueue = App.Services.GetRequiredService<Microsoft.UI.Dispatching.DispatcherQueue>();
+		_dispatcherQueue = App.Services.GetRequiredService<DispatcherQueue>();
 		_config = _configService.Load();
 		
 		ThemeOptions = new[] { "System", "Light", "Dark" };
@@ -187,7 +187,7 @@ public partial class SettingsViewModel : ObservableObject
 	private void LoadConfigState()
 	{
 		_isInitializing = true;
-		SelectedTheme = string.IsNullOrWhiteSpace(_config.Theme) ? "System" : _config.Theme!;
+		SelectedTheme = string.IsNullOrWhiteSpace(_config.Theme) ? "System" : _config.Theme;
 		SelectedLanguage = "English";
 		RunAutomatically = _config.AutoStartEnabled;
 		MinimizeToTray = _config.MinimizeToTray;
