@@ -60,10 +60,9 @@ namespace PrinterAgent.Infrastructure.Configuration
             if (!File.Exists(_configFilePath))
             {
                 // Initialize with defaults if missing
-                var defaultConfig = defaults;
                 // On first run the defaults are written, so the file exists after any Load.
-                Save(defaultConfig);
-                return defaultConfig;
+                Save(defaults);
+                return defaults;
             }
 
             try

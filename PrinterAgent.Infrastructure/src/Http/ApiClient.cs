@@ -16,7 +16,7 @@ namespace PrinterAgent.Infrastructure.Http
     /// </summary>
     public class ApiClient : IApiClient
     {
-        private readonly System.Net.Http.HttpClient _httpClient;
+        private readonly HttpClient _httpClient;
         private readonly ILogger<ApiClient> _logger;
         private readonly IConfigService _configService;
         /// <summary>
@@ -29,7 +29,7 @@ namespace PrinterAgent.Infrastructure.Http
 
         private bool _isOnline = true;
 
-        public ApiClient(System.Net.Http.HttpClient httpClient, ILogger<ApiClient> logger, IConfigService configService)
+        public ApiClient(HttpClient httpClient, ILogger<ApiClient> logger, IConfigService configService)
         {
             _httpClient = httpClient;
             _logger = logger;
@@ -44,7 +44,7 @@ namespace PrinterAgent.Infrastructure.Http
         {
             try
             {
-                using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, endpoint)
+                using var request = new HttpRequestMessage(HttpMethod.Post, endpoint)
                 {
                     Content = JsonContent.Create(body, options: JsonOpts)
                 };
@@ -66,7 +66,7 @@ namespace PrinterAgent.Infrastructure.Http
                 }
 
                 var response = await _httpClient.SendAsync(request);
-                return await this.HandleResponse<T>(response);
+                return await HandleResponse<T>(response);
             }
             catch (Exception ex)
             {
@@ -88,7 +88,7 @@ namespace PrinterAgent.Infrastructure.Http
                     url += "?" + qs;
                 }
                 var response = await _httpClient.GetAsync(url);
-                return await this.HandleResponse<T>(response);
+                return await HandleResponse<T>(response);
             }
             catch (Exception ex)
             {
@@ -102,7 +102,7 @@ namespace PrinterAgent.Infrastructure.Http
         {
             try
             {
-                var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, endpoint);
+                var request = new HttpRequestMessage(HttpMethod.Get, endpoint);
                 if (!string.IsNullOrEmpty(etag))
                 {
                     // ETags are kept unquoted (HandleResponse trims the quotes), so they are
@@ -110,7 +110,7 @@ namespace PrinterAgent.Infrastructure.Http
                     request.Headers.IfNoneMatch.Add(new System.Net.Http.Headers.EntityTagHeaderValue($"\"{etag}\""));
                 }
                 var response = await _httpClient.SendAsync(request);
-                return await this.HandleResponse<T>(response);
+                return await HandleResponse<T>(response);
             }
             catch (Exception ex)
             {
@@ -120,7 +120,7 @@ namespace PrinterAgent.Infrastructure.Http
             }
         }
 
-        private async Task<ApiResponse<T>> HandleResponse<T>(System.Net.Http.HttpResponseMessage response)
+        private async Task<ApiResponse<T>> HandleResponse<T>(HttpResponseMessage response)
         {
             // Any response, including 4xx and 5xx, shows the server is reachable.
             UpdateConnectivity(true);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using Microsoft.Data.Sqlite;
@@ -141,7 +140,7 @@ namespace PrinterAgent.Infrastructure.Persistence
         {
             using var connection = new SqliteConnection(_connectionString);
             await connection.OpenAsync();
-            var command = (DbCommand)connection.CreateCommand();
+            var command = connection.CreateCommand();
             command.CommandText = "DELETE FROM Queue;";
             await command.ExecuteNonQueryAsync();
         }
