@@ -3,6 +3,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
 using Microsoft.Win32;
+using PrinterAgent.App.ViewModels;
+using PrinterAgent.Core.Repositories;
 using PrinterAgent.Core.Services;
 using PrinterAgent.Infrastructure.Configuration;
 using PrinterAgent.Infrastructure.Http;
@@ -47,7 +49,7 @@ public partial class App : Application
         // caps each at 1024 * 1024 * 1024 = 1,073,741,824 bytes (1 GiB).
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Information()
-            .WriteTo.File(Path.Combine(logDir, "PrinterAgent-.log"), outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss} [{Level:u3}] {Message:lj}{NewLine}{Exception}", rollingInterval: Serilog.RollingInterval.Day, retainedFileCountLimit: 30, fileSizeLimitBytes: 1024 * 1024 * 1024) 
+            .WriteTo.File(Path.Combine(logDir, "PrinterAgent-.log"), outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss} [{Level:u3}] {Message:lj}{NewLine}{Exception}", rollingInterval: RollingInterval.Day, retainedFileCountLimit: 30, fileSizeLimitBytes: 1024 * 1024 * 1024) 
             .CreateLogger();
         
         // Registered after Log.Logger is assigned, so every ILogger<T> from the container writes
@@ -64,7 +66,7 @@ public partial class App : Application
         services.AddSingleton<ILicenseService, LicenseService>();
 
         // Persistence
-        services.AddSingleton<PrinterAgent.Core.Repositories.IQueueRepository, SqliteQueueRepository>();
+        services.AddSingleton<IQueueRepository, SqliteQueueRepository>();
         services.AddSingleton<IQueueService, QueueService>();
 
         // Services
@@ -72,14 +74,14 @@ public partial class App : Application
         services.AddSingleton<IDriverService, DriverService>();
         services.AddSingleton<IBackgroundWorker, BackgroundWorker>();
 
-        services.AddTransient<PrinterAgent.App.ViewModels.DashboardViewModel>();
-        services.AddTransient<PrinterAgent.App.ViewModels.PrintersViewModel>();
-        services.AddTransient<PrinterAgent.App.ViewModels.DriversViewModel>();
-        services.AddTransient<PrinterAgent.App.ViewModels.DiagnosticsViewModel>();
-        services.AddTransient<PrinterAgent.App.ViewModels.SupportViewModel>();
-        services.AddTransient<PrinterAgent.App.ViewModels.SettingsViewModel>();
-        services.AddTransient<PrinterAgent.App.ViewModels.LicenseViewModel>();
-        services.AddTransient<PrinterAgent.App.ViewModels.AboutViewModel>();
+        services.AddTransient<DashboardViewModel>();
+        services.AddTransient<PrintersViewModel>();
+        services.AddTransient<DriversViewModel>();
+        services.AddTransient<DiagnosticsViewModel>();
+        services.AddTransient<SupportViewModel>();
+        services.AddTransient<SettingsViewModel>();
+        services.AddTransient<LicenseViewModel>();
+        services.AddTransient<AboutViewModel>();
         
         Services = services.BuildServiceProvider();
 
@@ -115,7 +117,7 @@ public partial class App : Application
         // App.Services.
         m_window = new MainWindow();
         MainWindowInstance = m_window;
-        PrinterAgent.App.ViewModels.SettingsViewModel.ApplyTheme(storedConfig.Theme);
+        SettingsViewModel.ApplyTheme(storedConfig.Theme);
         m_window.Activate();
     }
 
