@@ -174,14 +174,14 @@ namespace PrinterAgent.App.Views.Pages
         private ContentDialog BuildActivationDialog()
         {
             _dialogLicenseKeyTextBox.PlaceholderText = "e.g. PRO-f71f28ec-b67f-4471-b99a-7f035e9e52cc-1YEAR";
-            _dialogErrorTextBlock.Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["SystemFillColorCriticalBrush"];
+            _dialogErrorTextBlock.Foreground = (Brush)Application.Current.Resources["SystemFillColorCriticalBrush"];
             _dialogErrorTextBlock.TextWrapping = TextWrapping.Wrap;
             _dialogErrorTextBlock.Visibility = Visibility.Collapsed;
 
             _dialogActivateButton.Content = "Activate Now";
             // The handler is attached once, because the dialog is built only once per page.
             _dialogActivateButton.Click += DialogActivateNow_Click;
-            _dialogActivateButton.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"];
+            _dialogActivateButton.Style = (Style)Application.Current.Resources["AccentButtonStyle"];
 
             var actionRow = new StackPanel
             {
@@ -199,7 +199,7 @@ namespace PrinterAgent.App.Views.Pages
             content.Children.Add(new TextBlock
             {
                 Text = "Enter your license key",
-                Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"]
+                Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"]
             });
             content.Children.Add(_dialogLicenseKeyTextBox);
             content.Children.Add(_dialogErrorTextBlock);

@@ -53,7 +53,7 @@ public sealed partial class SupportPage : Page
         Loaded += SupportPage_Loaded;
     }
 
-    private async void SupportPage_Loaded(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void SupportPage_Loaded(object sender, RoutedEventArgs e)
     {
         if (_supportEntryHandled)
         {
@@ -74,20 +74,20 @@ public sealed partial class SupportPage : Page
         await ShowIssueSubmissionDialogAsync();
     }
 
-    private async void ViewDocs_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void ViewDocs_Click(object sender, RoutedEventArgs e)
     {
         var url = BuildSiteUrl(_appConfig.SupportPath);
         await OpenUrlAsync(url);
     }
 
-    private async void VisitForum_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void VisitForum_Click(object sender, RoutedEventArgs e)
     {
         // The forum path is fixed, like the pricing page's.
         var url = BuildSiteUrl("/forum");
         await OpenUrlAsync(url);
     }
 
-    private async void OpenTicket_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void OpenTicket_Click(object sender, RoutedEventArgs e)
     {
         var canAccess = await EnsurePaidSupportAsync();
         if (!canAccess)
@@ -180,7 +180,7 @@ public sealed partial class SupportPage : Page
 
         var validationText = new TextBlock
         {
-            Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["SystemFillColorCriticalBrush"],
+            Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["SystemFillColorCriticalBrush"],
             Visibility = Visibility.Collapsed,
             TextWrapping = TextWrapping.Wrap
         };
